@@ -6,7 +6,6 @@ using RenvoVio.Workflow.Core;
 using RenvoVio.Workflow.Core.Helpers;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Runtime;
-using RenvoVio.Workflow.Plugins.CustomWorkflowProviders;
 using SlackAPI;
 
 namespace RenvoVio.Workflow.Plugins

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using RenvoVio.Workflow.Core.Helpers;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Plugins;
-using RenvoVio.Workflow.Core.Plugins.CustomWorkflowProviders;
 using RenvoVio.Workflow.Core.Runtime;
 
 
