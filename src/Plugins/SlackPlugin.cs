@@ -73,14 +73,13 @@ namespace RenvoVio.Workflow.Plugins
         }
 
         /// <summary>
-        /// Runs after the default constructor, so defaults already exist; Dictionary.Add throws
-        /// ArgumentException for a key already present, including any of the three defaulted
-        /// settings.
+        /// Runs after the default constructor, so defaults already exist; a given setting replaces
+        /// its default.
         /// </summary>
         public SlackPlugin(Dictionary<string, string> pluginSettings) : this()
         {
             foreach (var setting in pluginSettings)
-                PluginSettings.Add(setting.Key, setting.Value);
+                PluginSettings[setting.Key] = setting.Value;
         }
 
         /// <summary>

@@ -204,9 +204,8 @@ namespace RenvoVio.Workflow.Core.Plugins
         {
             foreach (var ps in pluginSettings)
             {
-                // Add throws on a key already present, including the three keys given defaults in
-                // InitialSettings, so passing one of those here fails construction.
-                PluginSettings.Add(ps.Key, ps.Value);
+                // A given setting replaces the default set for it in InitialSettings.
+                PluginSettings[ps.Key] = ps.Value;
             }
         }
 
