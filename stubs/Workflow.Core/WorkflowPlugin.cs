@@ -15,7 +15,7 @@ namespace RenvoVio.Workflow.Core
     {
         public abstract string Name { get; protected set; }
 
-        public Dictionary<string, string> PluginSettings { get; set; } = new Dictionary<string, string>();
+        public Dictionary<string, string> PluginSettings { get; } = new Dictionary<string, string>();
 
         /// <summary>
         /// When on, the designer forms list the setting fields even where the setting is set.
