@@ -51,6 +51,7 @@ namespace RenvoVio.Workflow.Plugins
 
         protected SlackTaskClient Client;
         private string OldToken;
+        private readonly object ClientLock = new object();
 
         /// <summary>
         /// Settings are initialised first so the format builders below can read their defaults.
@@ -170,15 +171,21 @@ namespace RenvoVio.Workflow.Plugins
 
             // The client is rebuilt only when none exists or the resolved token differs from the
             // one it was built with, so consecutive actions sharing a token reuse one client.
-            // Because Client and OldToken are instance fields, concurrent actions with different
-            // tokens can overwrite each other's client between this check and the send below.
-            if (Client == null || string.IsNullOrEmpty(OldToken) || OldToken != token1)
+            // The lock keeps concurrent actions with different tokens from sending through each
+            // other's client.
+            SlackTaskClient client;
+            lock (ClientLock)
             {
-                OldToken = token1;
-                Client = new SlackTaskClient(token1);
+                if (Client == null || string.IsNullOrEmpty(OldToken) || OldToken != token1)
+                {
+                    OldToken = token1;
+                    Client = new SlackTaskClient(token1);
+                }
+
+                client = Client;
             }
 
-            var res = await Client.PostMessageAsync(channel, message).ConfigureAwait(false);
+            var res = await client.PostMessageAsync(channel, message).ConfigureAwait(false);
 
             // A failed send is reported as an exception only when the flag is on; otherwise the
             // step completes and the reply, with ok set to false, can still be saved below.

@@ -17,6 +17,7 @@ namespace RenvoVio.Workflow.Core.Plugins
     {       
         protected SlackTaskClient Client;
         private string OldToken;
+        private readonly object ClientLock = new object();
 
         protected virtual void InitialActions()
         {
@@ -45,14 +46,21 @@ namespace RenvoVio.Workflow.Core.Plugins
 
 			// The client is rebuilt only when none exists or the resolved token differs from the
 			// one it was built with, so steps that share a token reuse one client; an empty token
-			// never matches a stored one, so each such step builds a new client.
-			if (Client == null || string.IsNullOrEmpty(OldToken) || OldToken != token0)
+			// never matches a stored one, so each such step builds a new client. The lock keeps
+			// concurrent steps with different tokens from sending through each other's client.
+			SlackTaskClient client;
+			lock (ClientLock)
 			{
-				OldToken = token0;
-				Client = new SlackTaskClient(token0);
+				if (Client == null || string.IsNullOrEmpty(OldToken) || OldToken != token0)
+				{
+					OldToken = token0;
+					Client = new SlackTaskClient(token0);
+				}
+
+				client = Client;
 			}
 
-			var result = await Client.PostMessageAsync(channel, message).ConfigureAwait(false);
+			var result = await client.PostMessageAsync(channel, message).ConfigureAwait(false);
 
 			// A failed post is only surfaced when this flag is set; otherwise the step completes
 			// and the failure is visible only through the saved result, if saving is on.
