@@ -154,7 +154,7 @@ namespace RenvoVio.Workflow.Plugins
     public virtual async Task ActionSlackSendMessageAsync(ProcessInstance processInstance, WorkflowRuntime runtime,
         Dictionary<string, string> parameters, CancellationToken token)
         {
-            var token1 = GetParameterOrFromSettingsOrDefault(parameters, ParametersSlackPlugin.Token, string.Empty);
+            var slackToken = GetParameterOrFromSettingsOrDefault(parameters, ParametersSlackPlugin.Token, string.Empty);
             var channel = GetParameterOrDefault(parameters, ParametersSlackPlugin.Channel, string.Empty);
             var message = GetParameterOrDefault(parameters, ParametersSlackPlugin.Message, string.Empty);
             var nameParameterForSaveRequestResult = GetParameterOrFromSettingsOrDefault(parameters,
@@ -176,10 +176,10 @@ namespace RenvoVio.Workflow.Plugins
             SlackTaskClient client;
             lock (ClientLock)
             {
-                if (Client == null || string.IsNullOrEmpty(OldToken) || OldToken != token1)
+                if (Client == null || string.IsNullOrEmpty(OldToken) || OldToken != slackToken)
                 {
-                    OldToken = token1;
-                    Client = new SlackTaskClient(token1);
+                    OldToken = slackToken;
+                    Client = new SlackTaskClient(slackToken);
                 }
 
                 client = Client;

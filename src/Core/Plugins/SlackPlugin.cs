@@ -35,7 +35,7 @@ namespace RenvoVio.Workflow.Core.Plugins
         {
             // The token falls back to the plugin settings, while channel and message come only
             // from the step parameters and default to empty strings.
-            var token0 = GetParameterOrFromSettingsOrDefault<ParametersSlackPlugin>(parameters, ParametersSlackPlugin.Token, string.Empty);
+            var slackToken = GetParameterOrFromSettingsOrDefault<ParametersSlackPlugin>(parameters, ParametersSlackPlugin.Token, string.Empty);
             var channel  = GetParameterOrDefault<ParametersSlackPlugin>(parameters, ParametersSlackPlugin.Channel, string.Empty);
             var message = GetParameterOrDefault<ParametersSlackPlugin>(parameters, ParametersSlackPlugin.Message, string.Empty);
             var nameParameterForSaveRequestResult = GetParameterOrFromSettingsOrDefault<ParametersSlackPlugin>(parameters, ParametersSlackPlugin.NameParameterForSaveRequestResult, string.Empty);
@@ -51,10 +51,10 @@ namespace RenvoVio.Workflow.Core.Plugins
 			SlackTaskClient client;
 			lock (ClientLock)
 			{
-				if (Client == null || string.IsNullOrEmpty(OldToken) || OldToken != token0)
+				if (Client == null || string.IsNullOrEmpty(OldToken) || OldToken != slackToken)
 				{
-					OldToken = token0;
-					Client = new SlackTaskClient(token0);
+					OldToken = slackToken;
+					Client = new SlackTaskClient(slackToken);
 				}
 
 				client = Client;
