@@ -163,7 +163,7 @@ namespace RenvoVio.Workflow.Plugins
             // supplied value throws FormatException before anything is sent. The "false" fallback
             // applies only when neither the parameter nor a setting is present, and
             // InitialSettings sets both flags to "true".
-            var throwExceptionIfNotSented =
+            var throwExceptionIfNotSent =
                 bool.Parse(GetParameterOrFromSettingsOrDefault(parameters,
                     ParametersSlackPlugin.ThrowExceptionIfNotSent, false.ToLowerCaseString()));
             var saveRequestResult = bool.Parse(GetParameterOrFromSettingsOrDefault(parameters,
@@ -189,7 +189,7 @@ namespace RenvoVio.Workflow.Plugins
 
             // A failed send is reported as an exception only when the flag is on; otherwise the
             // step completes and the reply, with ok set to false, can still be saved below.
-            if (throwExceptionIfNotSented && !res.ok)
+            if (throwExceptionIfNotSent && !res.ok)
             {
                 throw new ArgumentException(res.error);
             }
